@@ -1,5 +1,5 @@
 using ElsaBex.DLL2.Senders;
-using ElsaBex.DLL2.Senders.CAN;
+using ElsaBex.DLL2.Senders.CanJ1939;
 using ElsaBex.DLL2.Senders.RS232;
 using ElsaBex.DLL2.Senders.TCP;
 using System;
@@ -15,7 +15,7 @@ namespace ElsaBex.DLL2.L2_VendorProtocols
 
         protected readonly ISender Sender;
         public event EventHandler<SenderMessageReceivedEventArgs> SpontaneousMessage;
-        public abstract CommandResponse ExecuteCommand(byte commandCode, byte[] payloadData, CommandExecutionOptions options = null);
+        public abstract CommandResponse ExecuteCommand(byte commandCode, byte[] payloadData = null, CommandExecutionOptions options = null);
 
         protected abstract  byte[] BuildCommandPacket(byte commandCode, byte[] payloadData);
         protected abstract CommandResponse ParseResponse(byte[] responseData);

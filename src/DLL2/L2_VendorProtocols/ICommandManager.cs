@@ -22,7 +22,7 @@ public interface ICommandManager
 
     // Métodos para la gestión de comandos específicos con el protocolo Vendor
 
-    CommandResponse ExecuteCommand(byte commandCode, byte[] payloadData, CommandExecutionOptions options = null);
+    CommandResponse ExecuteCommand(byte commandCode, byte[] payloadData = null, CommandExecutionOptions options = null);
 
 
 }

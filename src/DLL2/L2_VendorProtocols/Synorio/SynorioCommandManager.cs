@@ -41,7 +41,7 @@ namespace ElsaBex.DLL2.L2_VendorProtocols.Synorio
         }
 
         
-        public override CommandResponse ExecuteCommand(byte commandCode, byte[] payloadData, CommandExecutionOptions options = null)
+        public override CommandResponse ExecuteCommand(byte commandCode, byte[] payloadData = null, CommandExecutionOptions options = null)
         {
             try
             {
@@ -222,14 +222,15 @@ namespace ElsaBex.DLL2.L2_VendorProtocols.Synorio
                         Debug_WriteLine("[BytesReceived] Cmd " + _commandCodeWaitingForResponse.Value.ToString("X2") + ": Set _responseReady");
                         // === Pacchetto pulito: segnalo che la risposta è arrivata
                         _response = byteArray;
-                        _responseReady.Set();
-                        // Cleared so later frames with the same code count as spontaneous.
+                        // Cleared so later frames with the same code count as spontaneous, and
+                        // before the waiter wakes, so the next command's code is not cleared.
                         _commandCodeWaitingForResponse = null;
+                        _responseReady.Set();
                     }
                     else
                     {
                         Debug_WriteLine("[BytesReceived] Raise SenderMessageReceivedEventArgs");
-                        var messageArgs = new SenderMessageReceivedEventArgs(0,_packetWrapper.Unwrap(byteArray), SenderMessageType.Other);
+                        var messageArgs = new SenderMessageReceivedEventArgs(0,_packetWrapper.Unwrap(byteArray), SenderMessageType.Generic);
                         // === Sono messaggi che arrivano di propria iniziativa
                         this.OnSpontaneousMessageReceived(sender, messageArgs);
                     }

@@ -149,6 +149,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
         {
             return new ManagerResult<string>()
             {
+                Success = true,
                 Data = "IQB-U-R"
             };
         }
@@ -311,7 +312,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 int chunkSize = 250;
 
                 // Increase chunk size if over TCP to reduce communication load
-                if (_config.SenderType == SenderProtocolType.TCP)
+                if (_config.SenderType == SenderType.Tcp)
                     chunkSize *= 10;
 
                 // Calculate total number of chunks
