@@ -121,6 +121,7 @@ namespace ElsaBex
             romParameters.Serial_StopBits = vm.Serial_SelectedStopBits;
             romParameters.Serial_Parity = serialParity;
 
+            romParameters.ContinuousMode = vm.ContinuousMode;
             romParameters.SpontaneousMode = vm.SpontaneousMode;
 
             // The result of Connect is not checked here. A failed connection shows up as a failed

@@ -8,8 +8,6 @@ using FUHDLL.Protocol.UDP;
 using static ElsaBex.vm0_Main;
 using static ElsaBex.App;
 using ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader;
-using ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader.Protocol;
-using ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader.Models;
 
 namespace ElsaBex;
 
