@@ -35,7 +35,7 @@ public static class PCANBasic
     /// <summary>
     /// The reader on every bus.
     /// </summary>
-    public static StandInReader Reader { get; set; } = new StandInReader();
+    public static StandInReader Reader { get; } = new StandInReader();
 
     public static TPCANStatus Initialize(ushort channel, Enum baudRate)
     {
