@@ -75,8 +75,8 @@ public static class PCANBasic
 
     /// <summary>
     /// The reader's side of J1939: single frames with PF 239, and the RTS (16) / CTS (17) / data /
-    /// end-of-message ACK (19) transport with PF 236 for longer bodies in both directions. Data
-    /// frames to it may come with PF 236 or 235; its own go out with PF 235.
+    /// end-of-message ACK (19) transport with PF 236 for longer bodies in both directions, and the
+    /// data frames with PF 235, eight bytes each, the last one padded with 0xFF.
     /// </summary>
     private class J1939Node
     {
@@ -100,7 +100,7 @@ public static class PCANBasic
                 byte master = (byte)msg.ID;
                 byte[] data = msg.DATA.Take(msg.LEN).ToArray();
 
-                if (_incoming != null && (pf == PfControl || pf == PfData))
+                if (_incoming != null && pf == PfData)
                 {
                     _incoming.AddRange(data.Skip(1));
                     if (++_receivedPackets < _incomingPackets)
@@ -129,7 +129,7 @@ public static class PCANBasic
                     for (int seq = data[2]; seq < data[2] + data[1]; seq++)
                     {
                         var part = _outgoing.Skip((seq - 1) * 7).Take(7);
-                        Send(PfData, master, address, part.Prepend((byte)seq).ToArray());
+                        Send(PfData, master, address, part.Prepend((byte)seq).Concat(Enumerable.Repeat((byte)0xFF, 7 - part.Count())).ToArray());
                     }
                 }
                 else if (pf == PfControl && data[0] == Ack)

@@ -4,6 +4,7 @@ using ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader;
 using ElsaBex.DLL2.Senders;
 using ElsaBex.DLL2.Senders.CanJ1939;
 using ElsaBex.Stubs;
+using Peak.Can.Basic.BackwardCompatibility;
 using Xunit;
 
 namespace ElsaBex.Tests;
@@ -24,6 +25,61 @@ public class ErrorPathTests
         var manager = new SynorioUhfReaderManager(new SenderConfigTcp(255, "127.0.0.1", port));
         Assert.False(manager.Connect());
         Assert.False(manager.IsConnected);
+    }
+
+    [Fact]
+    public void Connection_ClosedOrResetByTheReader_IsNoLongerConnected()
+    {
+        foreach (bool reset in new[] { false, true })
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var manager = new SynorioUhfReaderManager(new SenderConfigTcp(255, "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port));
+            Assert.True(manager.Connect());
+            using (var reader = listener.AcceptTcpClient())
+            {
+                if (reset)
+                    reader.Client.LingerState = new LingerOption(true, 0);
+            }
+            listener.Stop();
+            Assert.True(SpinWait.SpinUntil(() => !manager.IsConnected, 2000));
+        }
+    }
+
+    [Fact]
+    public void FrameThatIsNotHex_IsDroppedAndTheReplyAfterItIsTaken()
+    {
+        // Right checksum, but "ZZ" is no hex body.
+        byte[] notHex = { 0x01, 0x30, 0x30, 0x02, 0x5A, 0x5A, 0x03, 0x00, 0x0D };
+        var relay = new TcpListener(IPAddress.Loopback, 0);
+        relay.Start();
+        _ = Task.Run(async () =>
+        {
+            using var client = await relay.AcceptTcpClientAsync();
+            using var reader = new TcpClient("127.0.0.1", StandIn.Front.Port);
+            byte[] chunk = new byte[1024];
+            int read = await client.GetStream().ReadAsync(chunk);
+            await reader.GetStream().WriteAsync(chunk.AsMemory(0, read));
+            read = await reader.GetStream().ReadAsync(chunk);
+            await client.GetStream().WriteAsync(notHex.Concat(chunk.Take(read)).ToArray());
+        });
+
+        var manager = new SynorioUhfReaderManager(new SenderConfigTcp(255, "127.0.0.1", ((IPEndPoint)relay.LocalEndpoint).Port));
+        Assert.True(manager.Connect());
+        Assert.True(manager.GetFirmwareVersion().Success);
+        manager.Disconnect();
+        relay.Stop();
+    }
+
+    [Fact]
+    public void NoReplyOverCan_IsATimeout()
+    {
+        var manager = new SynorioUhfReaderManager(new SenderConfigCanJ1939(20, 235, SenderCanJ1939Channel.USBBUS3, SenderCanJ1939Baudrate.BAUD_250K));
+        Assert.True(manager.Connect());
+        // The adapter lets the bus go, so no reader answers.
+        PCANBasic.Uninitialize((ushort)SenderCanJ1939Channel.USBBUS3);
+        Assert.Equal(-93, manager.DeviceReset().MessageCode);
+        manager.Disconnect();
     }
 
     [Fact]

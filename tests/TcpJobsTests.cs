@@ -25,6 +25,18 @@ public class TcpJobsTests
     }
 
     [Fact]
+    public void Commands_FromTwoThreads_EachGetTheirOwnReply()
+    {
+        StandIn.OverTcp(manager =>
+        {
+            var versions = Task.Run(() => Enumerable.Range(0, 10).All(_ => manager.GetFirmwareVersion().Success));
+            var powers = Task.Run(() => Enumerable.Range(0, 10).All(_ => manager.ReadReflectedPower(1).Success));
+            Assert.True(versions.Result);
+            Assert.True(powers.Result);
+        });
+    }
+
+    [Fact]
     public void GenericSection_WriteReadBackReset()
     {
         StandIn.OverTcp(manager =>
@@ -65,6 +77,13 @@ public class TcpJobsTests
             Assert.True(manager.ResetROMParametersToDefault(ROMSections.Antennas).Success);
             var reset = manager.ReadROMParameters<ROMParameters_Antennas>(ROMSections.Antennas).Data;
             Assert.Equal(new[] { true, false, false, false }, reset.Antennas.Select(a => a.IsActive));
+
+            // Fewer than four antennas still fill the whole section.
+            written.Antennas.RemoveRange(2, 2);
+            Assert.True(manager.WriteROMParameters(ROMSections.Antennas, written).Success);
+            read = manager.ReadROMParameters<ROMParameters_Antennas>(ROMSections.Antennas).Data;
+            Assert.Equal(written.Antennas.Select(a => (a.Number, a.TxPower, a.RxPower, a.IsActive)),
+                read.Antennas.Take(2).Select(a => (a.Number, a.TxPower, a.RxPower, a.IsActive)));
         });
     }
 
@@ -170,6 +189,11 @@ public class TcpJobsTests
 
             var full = manager.GetInventory(true, true);
             Assert.Equal(inField.Select(t => ((byte?)t.Antenna, (byte?)t.Rssi)), full.Data.Tags.Select(t => (t.AntennaNumber, t.Rssi)));
+
+            Assert.True(manager.SetDeviceActivationState(false).Success);
+            int rfOff = manager.GetInventory(true, true).MessageCode;
+            Assert.True(manager.SetDeviceActivationState(true).Success);
+            Assert.Equal(StandInReader.StatusRfOff, rfOff);
         });
     }
 
@@ -237,9 +261,23 @@ public class TcpJobsTests
         {
             byte[] image = Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray();
             var progress = new List<int>();
-            Assert.True(manager.FirmwareUpdate(image, progress.Add).Success);
+            // Called from a thread that waits, as a UI thread does, so nothing posted to it runs.
+            var update = Task.Run(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new WaitingThreadContext());
+                return manager.FirmwareUpdate(image, progress.Add);
+            });
+            Assert.True(update.Wait(10000));
+            Assert.True(update.Result.Success);
             Assert.Equal(100, progress.Last());
             Assert.Equal(image, StandIn.TcpReader.FirmwareImage);
         });
+    }
+
+    private class WaitingThreadContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object state)
+        {
+        }
     }
 }

@@ -128,8 +128,8 @@ namespace ElsaBex.DLL2.Senders
             }
             catch (Exception ex)
             {
-                // Failures here come back as results, not exceptions; -91 means not connected and
-                // -99 means an unexpected error.
+                // Failures here come back as results, not exceptions; -91 means not connected, -93
+                // no reply in time and -99 an unexpected error.
                 return new ExecuteCommandResult { Success = false, MessageCode = -99, Message = "Error: " + ex.Message };
             }
         }
@@ -271,7 +271,9 @@ namespace ElsaBex.DLL2.Senders
                     continue;
                 }
 
-                if (pduSpecific == 255) // Destinazione broadcast globale (0xFF)
+                // Destinazione broadcast globale (0xFF); in PDU2 (PF 240 and up) PS is the group
+                // extension, so every PDU2 frame is a broadcast.
+                if (pduSpecific == 255 || pduType >= 240)
                 {
                     // J1939 Transport Protocol (TP) support.
                     // EMS and other ECUs send large telemetry via BAM (PGN 60416 = TP.CM).
@@ -336,7 +338,8 @@ namespace ElsaBex.DLL2.Senders
                         // Pacchetto J1939 standard < 8 byte
                         var rawPayload = msg.DATA.Take(msg.LEN).ToArray();
                         // Single frames sent to global with PF 236 or 235 are handled above; PDU1
-                        // types below 240 addressed to 255 are dropped here.
+                        // types below 240 addressed to 255 are dropped here, and PDU2 frames with
+                        // any group extension are raised.
                         if (pduType == PDU_TYPE_CUSTOM_2) // 0xFF Generic
                         {
                             var e = new SenderMessageReceivedEventArgs(sourceAddress, rawPayload, SenderMessageType.Generic);
@@ -362,14 +365,15 @@ namespace ElsaBex.DLL2.Senders
 
         private CanTaskResult DoWork(CanTaskData taskData)
         {
-            // Steps that do not break out of the loops when time runs out still return Success
-            // with whatever data was collected, possibly none.
+            // A reply that does not arrive in full within 10 seconds gives a timeout result.
             List<byte> responseData = null;
             ushort pcanChannel = (ushort)Channel;
             try
             {
 
                 responseData = new List<byte>();
+                // A reply that came after an earlier command timed out is not this command's.
+                while (_responseQueue.TryTake(out _)) { }
 
                 TPCANStatus status;
 
@@ -455,9 +459,8 @@ namespace ElsaBex.DLL2.Senders
                         // Fase di invio dati
                         while (packetsToSend > 0 && packetIndex < packetTotal)
                         {
-                            // Data packets go out with PF 236, the same as the control frames, not
-                            // 235.
-                            uint segmentId = this.GetId29(236, 7, this.ECUAddress, this.MasterAddress);
+                            // Data packets go out with PF 235 (TP.DT), the control frames with 236.
+                            uint segmentId = this.GetId29(PDU_TYPE_TP, 7, this.ECUAddress, this.MasterAddress);
                             // The last packet carries only the leftover bytes. For example, with
                             // 20 bytes, packet 3 carries 6, and GetCanMsg fills the rest with
                             // 0xFF.
@@ -492,6 +495,7 @@ namespace ElsaBex.DLL2.Senders
                     LogProgress("\r\nIn attesa di risposta...");
 
                     bool handshakeStarted = false;
+                    bool responseComplete = false;
                     byte packetsToReceive = 0;
                     int byteTotal = 0;
                     byte packetIndex = 0;
@@ -525,6 +529,7 @@ namespace ElsaBex.DLL2.Senders
                         {
                             responseData.AddRange(responseMsg.DATA.Take(responseMsg.LEN));
                             LogProgress(FormatMsg(MessageType.RX, responseMsg.ID, responseMsg.DATA, null, responseMsg.LEN));
+                            responseComplete = true;
                             break;
                         }
 
@@ -548,8 +553,9 @@ namespace ElsaBex.DLL2.Senders
                         {
                             var packetOrder = responseMsg.DATA[0];
                             // The sequence number is taken as the current position and the data is
-                            // appended in arrival order, without checking for gaps or repeats.
-                            responseData.AddRange(responseMsg.DATA.Skip(1).Take(responseMsg.LEN - 1));
+                            // appended in arrival order, without checking for gaps or repeats. The
+                            // padding of the last packet is left out, so the data stops at byteTotal.
+                            responseData.AddRange(responseMsg.DATA.Skip(1).Take(Math.Min(responseMsg.LEN - 1, byteTotal - responseData.Count)));
                             packetIndex = packetOrder;
                             LogProgress(FormatMsg(MessageType.RX, responseMsg.ID, responseMsg.DATA, $"#{packetOrder}", responseMsg.LEN));
                         }
@@ -596,14 +602,18 @@ namespace ElsaBex.DLL2.Senders
                                 TPCANMsg newStatusMsg = this.GetCanMsg(newStatusID, messageReceived);
                                 status = PCANBasic.Write(pcanChannel, ref newStatusMsg);
                                 LogProgress(FormatMsg(MessageType.TX, newStatusMsg.ID, newStatusMsg.DATA, "ACK", newStatusMsg.LEN));
-                                // The reply data keeps the padding of the last DT packet, because
-                                // it is not trimmed to byteTotal.
+                                responseComplete = true;
                                 break; // fine della ricezione
                             }
                         }
 
                         // --- Sleep importante per non affogare l'hardware USB continuando a scrivere mentre i frame tornano ---
                         Thread.Sleep(50);
+                    }
+
+                    if (!responseComplete)
+                    {
+                        return new CanTaskResult { Success = false, Message = "Timeout", MessageCode = -93 };
                     }
                 }
 
@@ -616,8 +626,9 @@ namespace ElsaBex.DLL2.Senders
 
                 Console.Write("\r\nFine Comando.\r\n" + new string('-', 80));
 
-                // Any exception releases the channel, but IsConnected stays true.
-                PCANBasic.Uninitialize(pcanChannel);
+                // Any exception releases the channel as Disconnect does, so IsConnected turns false
+                // and the caller connects again.
+                Disconnect();
 
                 LogProgress(FormatMsg(MessageType.Error, null, null, $"Eccezione invio messaggio: {ex.Message}"));
                 return new CanTaskResult { Success = false, Message = "Generic exception", MessageCode = -99 };

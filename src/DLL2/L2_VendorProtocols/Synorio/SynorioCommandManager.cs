@@ -19,8 +19,8 @@ namespace ElsaBex.DLL2.L2_VendorProtocols.Synorio
         private readonly IPacketWrapper _packetWrapper;
 
         /// <summary>
-        /// Command code whose reply is awaited, or null when none is pending; set under _lock2 and
-        /// cleared by the receive handler.
+        /// Command code whose reply is awaited, or null when none is pending; set and cleared under
+        /// _lock, which the receive handler holds. _lock2 lets one command at a time send and wait.
         /// </summary>
         private byte? _commandCodeWaitingForResponse = null;
         private byte[] _response = null;
@@ -51,14 +51,17 @@ namespace ElsaBex.DLL2.L2_VendorProtocols.Synorio
                 if (Sender is SenderTcp)
                 {
                     // State is reset before sending so a reply arriving right after the write is
-                    // not lost. The wait happens outside this lock.
+                    // not lost. The wait happens inside _lock2, so a second command waits its turn.
                     lock (_lock2)
                     {
                         Debug_WriteLine("[ExecuteCommand] Lock Start");
-                        _commandCodeWaitingForResponse = commandCode;
-                        _response = null;
-                        _buffer.Clear();
-                        _responseReady.Reset();
+                        lock (_lock)
+                        {
+                            _commandCodeWaitingForResponse = commandCode;
+                            _response = null;
+                            _buffer.Clear();
+                            _responseReady.Reset();
+                        }
 
                         var result = Sender.ExecuteCommand(sendData);
 
@@ -73,33 +76,29 @@ namespace ElsaBex.DLL2.L2_VendorProtocols.Synorio
                             };
                         }
 
-                        Debug_WriteLine("[ExecuteCommand] Lock END");
-                    }
-
                         Debug_WriteLine("[ExecuteCommand] Waiting for response");
 
-                    // Waits up to 5 s for the receive handler to set _responseReady.
-                    if (_responseReady.Wait(5000))
-                    {
-                        Debug_WriteLine("[ExecuteCommand] Response received (" + (_response == null ? "NULL" : _response.Length + " byte") + ")");
-
-                        var resp = ParseResponse(_response);
-
-                        Debug_WriteLine("[ExecuteCommand] END");
-                        return resp;
-                    }
-                    else
-                    {
-                        Debug_WriteLine("[ExecuteCommand] END - Timeout");
-                        return new CommandResponse
+                        // Waits up to 5 s for the receive handler to set _responseReady.
+                        if (_responseReady.Wait(5000))
                         {
-                            Success = false,
-                            Message = "Timeout",
-                            MessageCode = -190
-                        };
+                            Debug_WriteLine("[ExecuteCommand] Response received (" + (_response == null ? "NULL" : _response.Length + " byte") + ")");
+
+                            var resp = ParseResponse(_response);
+
+                            Debug_WriteLine("[ExecuteCommand] END");
+                            return resp;
+                        }
+                        else
+                        {
+                            Debug_WriteLine("[ExecuteCommand] END - Timeout");
+                            return new CommandResponse
+                            {
+                                Success = false,
+                                Message = "Timeout",
+                                MessageCode = -190
+                            };
+                        }
                     }
-                    
-                    
                 }
                 else
                 {
@@ -190,10 +189,10 @@ namespace ElsaBex.DLL2.L2_VendorProtocols.Synorio
                     if (_packetWrapper.VerifyWrapping(packet) == false)
                     {
                         // A frame with a bad checksum is dropped along with any bytes before it,
-                        // and parsing stops until more data arrives.
+                        // and parsing goes on with the bytes after it.
                         Debug_WriteLine("CRC errato, scarto il pacchetto");
                         _buffer.RemoveRange(0, etxIndex + 1);
-                        break;
+                        continue;
                     }
 
 
@@ -204,6 +203,13 @@ namespace ElsaBex.DLL2.L2_VendorProtocols.Synorio
                         .Skip(4) // Salta SOH, ID e STX
                         .Take(packet.Length - 4 - 3) // Esclude ETX, CRC8 e CR
                         .ToArray());
+
+                    // A body that is not hex, or too short to hold a command code, is dropped too.
+                    if (byteArray == null || byteArray.Length < 3)
+                    {
+                        _buffer.RemoveRange(0, etxIndex + 1);
+                        continue;
+                    }
 
                     var match = true;
 

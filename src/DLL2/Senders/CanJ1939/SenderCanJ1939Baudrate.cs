@@ -12,7 +12,7 @@ public enum SenderCanJ1939Baudrate : ushort
     BAUD_500K = 0x001C,
     BAUD_250K = 0x011C,
     BAUD_125K = 0x031C,
-    BAUD_47K  = 0x1412,
+    BAUD_47K  = 0x1414,
     BAUD_100K = 0x432F,
     BAUD_50K  = 0x472F,
     BAUD_20K  = 0x532F,

@@ -116,17 +116,17 @@ namespace ElsaBex.DLL2.Senders.RS232
 
                 _serialPort.Open();
                 while (_serialPort.BytesToWrite > 0);
-                while (_serialPort.BytesToRead > 0) ;
+                while (_serialPort.BytesToRead > 0) _serialPort.DiscardInBuffer();
                 
                 while(_serialPort.BytesToWrite > 0) ;
-                while (_serialPort.BytesToRead > 0) ;
+                while (_serialPort.BytesToRead > 0) _serialPort.DiscardInBuffer();
 
 
                 Thread.Sleep(100);
 
 
                 while (_serialPort.BytesToWrite > 0) ;
-                while (_serialPort.BytesToRead > 0) ;
+                while (_serialPort.BytesToRead > 0) _serialPort.DiscardInBuffer();
 
                 // Drops anything left in the buffers right after opening, so the first reply read
                 // is not mixed with leftover bytes.

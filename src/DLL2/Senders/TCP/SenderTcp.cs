@@ -100,12 +100,14 @@ namespace ElsaBex.DLL2.Senders.TCP
 
             try
             {
-                // Read errors are swallowed and the loop retries, so only cancellation ends it.
+                // Cancellation, the peer closing the connection or a broken connection ends it.
                 while (!token.IsCancellationRequested)
                 {
                     try
                     {
                         int bytesRead = await _stream.ReadAsync(buffer, 0, buffer.Length, token);
+                        if (bytesRead == 0)
+                            break;
                         if (bytesRead > 0)
                         {
                             // The buffer is reused by the next read, so subscribers get their own
@@ -115,7 +117,7 @@ namespace ElsaBex.DLL2.Senders.TCP
                             BytesReceived?.Invoke(this, receivedBytes); // Notifica chi ascolta
                         }
                     }
-                    catch (System.IO.IOException) { }
+                    catch (System.IO.IOException) { break; }
                     catch (Exception) { }
                 }
             }

@@ -306,7 +306,8 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
     }
     /// <summary>
     /// ROM section of up to four antennas, 6 bytes each: number, TX power (high byte first), RX
-    /// power (high byte first), active flag.
+    /// power (high byte first), active flag. The section is always 24 bytes; missing antennas are
+    /// sent as zeros.
     /// </summary>
     public class ROMParameters_Antennas : IROMParameters
     {
@@ -316,7 +317,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
 
         public byte[] ToBytes()
         {
-            byte[] data = new byte[Antennas.Count * BytesPerAntenna];
+            byte[] data = new byte[GetExpectedLength()];
             for (int i = 0; i < Antennas.Count; i++)
             {
                 var a = Antennas[i];
@@ -366,6 +367,12 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
         public bool Validate(out string validationError)
         {
             validationError = string.Empty;
+            if (Antennas.Count > MaxAntennas)
+            {
+                validationError = $"{Antennas.Count} antennas exceed the {MaxAntennas} the section can hold.";
+                return false;
+            }
+
             foreach (var ant in Antennas)
             {
                 // Accepts antenna numbers 0x00 to 0x20 and powers up to 3300 (33.00 dBm); stops at

@@ -219,7 +219,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
         {
             // A TCP configuration updates over HTTP instead of chunked commands. The async upload
             // is waited on synchronously, so this call blocks until the whole image has been
-            // posted.
+            // posted; its awaits do not resume on the caller's context, so a UI thread can wait.
             if (_config is SenderConfigTcp)
                 return FirmwareUpdateAsync(binaryByteCode, progressCallback).GetAwaiter().GetResult();
             else
@@ -261,8 +261,8 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                     Headers = { ContentType = new MediaTypeHeaderValue("application/octet-stream") }
                 };
 
-                var response = await client.PostAsync(url, content);
-                var responseString = await response.Content.ReadAsStringAsync();
+                var response = await client.PostAsync(url, content).ConfigureAwait(false);
+                var responseString = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                 // Only the HTTP status decides the outcome. The device's reply body plays no part
                 // in it.
@@ -806,6 +806,13 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                     return result;
                 }
 
+                if (status != 0x00)
+                {
+                    result.Success = false;
+                    result.MessageCode = status;
+                    return result;
+                }
+
                 // Records are parsed with the same flags used in the request. They must match what
                 // the device sends, or every field after the first record shifts.
                 int offset = 4;
@@ -898,6 +905,13 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                     result.Success = false;
                     result.Message = errorMessage;
                     result.MessageCode = -202;
+                    return result;
+                }
+
+                if (status != 0x00)
+                {
+                    result.Success = false;
+                    result.MessageCode = status;
                     return result;
                 }
 
