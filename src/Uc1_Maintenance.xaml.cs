@@ -79,10 +79,11 @@ namespace ElsaBex
 
         private async void btnReflectedPower_Read_Click(object sender, RoutedEventArgs e)
         {
+            bool spontaneousListenerEnabledOld = false;
             try
             {
                 // We suspend the spontaneous messages as they cause troubles
-                var spontaneousListenerEnabledOld = await this.SuspendSpontaneousListener();
+                spontaneousListenerEnabledOld = await this.SuspendSpontaneousListener();
 
 
                 // We set IsBusy and wait to ensure the system had to update UI
@@ -114,9 +115,6 @@ namespace ElsaBex
                     //message error
                     App.ShowMessage("Error. Cannot execute the command.", MessageType.Error);
                 }
-
-
-                await this.RestoreSpontaneousListener(spontaneousListenerEnabledOld);
             }
             catch (Exception ex)
             {
@@ -124,8 +122,9 @@ namespace ElsaBex
             }
             finally
             {
-                // IsBusy is cleared in finally so every exit path, including the no-antenna
-                // return, re-enables the UI.
+                // The listener is restored and IsBusy cleared in finally, so every exit path,
+                // including the no-antenna return, restores both.
+                await this.RestoreSpontaneousListener(spontaneousListenerEnabledOld);
                 vm.IsBusy = false;
             }
         }
@@ -136,10 +135,11 @@ namespace ElsaBex
 
         private async void btnFirmwareVersionr_Read_Click(object sender, RoutedEventArgs e)
         {
+            bool spontaneousListenerEnabledOld = false;
             try
             {
                 // We suspend the spontaneous messages as they cause troubles
-                var spontaneousListenerEnabledOld = await this.SuspendSpontaneousListener();
+                spontaneousListenerEnabledOld = await this.SuspendSpontaneousListener();
 
 
                 // We set IsBusy and wait to ensure the system had to update UI
@@ -163,13 +163,6 @@ namespace ElsaBex
                     //message error
                     App.ShowMessage("Error. Cannot execute the command.", MessageType.Error);
                 }
-
-
-
-
-
-                // Restoring later listener
-                await this.RestoreSpontaneousListener(spontaneousListenerEnabledOld);
                 return;
             }
             catch (Exception ex)
@@ -178,6 +171,8 @@ namespace ElsaBex
             }
             finally
             {
+                // Restoring later listener
+                await this.RestoreSpontaneousListener(spontaneousListenerEnabledOld);
                 vm.IsBusy = false;
             }
         }
@@ -201,15 +196,16 @@ namespace ElsaBex
             remove { RemoveHandler(DeviceResetEvent, value); }
         }
         /// <summary>
-        /// There is no finally here. IsBusy is cleared either by the failure branch or when the
-        /// countdown reaches zero, so the panel stays busy during the restart wait.
+        /// IsBusy is not cleared in finally. It is cleared by the failure branch, by an exception
+        /// or when the countdown reaches zero, so the panel stays busy during the restart wait.
         /// </summary>
         private async void btnDeviceReset_Click(object sender, RoutedEventArgs e)
         {
+            bool spontaneousListenerEnabledOld = false;
             try
             {
                 // We suspend the spontaneous messages as they cause troubles
-                var spontaneousListenerEnabledOld = await this.SuspendSpontaneousListener();
+                spontaneousListenerEnabledOld = await this.SuspendSpontaneousListener();
 
 
                 // We set IsBusy and wait to ensure the system had to update UI
@@ -263,16 +259,17 @@ namespace ElsaBex
                     vm.IsBusy = false;
                     App.ShowMessage("Error. Cannot execute the command.", MessageType.Error);
                 }
-
-
-
-                // Restoring later listener
-                await this.RestoreSpontaneousListener(spontaneousListenerEnabledOld);
             }
             catch (Exception ex)
             {
+                vm.IsBusy = false;
                 App.ShowMessage("An error occurred...", MessageType.Error);
 
+            }
+            finally
+            {
+                // Restoring later listener
+                await this.RestoreSpontaneousListener(spontaneousListenerEnabledOld);
             }
         }
 
@@ -412,65 +409,79 @@ namespace ElsaBex
 
         private async void btnFirmwareUpgrade_Click(object sender, RoutedEventArgs e)
         {
-            // We suspend the spontaneous messages as they cause troubles
-            var spontaneousListenerEnabledOld = await this.SuspendSpontaneousListener();
-
-
-            // We set IsBusy and wait to ensure the system had to update UI
-            await vm.ImpostaIsBusyTrue();
-
-
-            // We make sure the device is connected
-            if (!App.AppData.DeviceManager.IsConnected)
+            bool spontaneousListenerEnabledOld = false;
+            try
             {
-                App.AppData.DeviceManager.Connect();
-            }
+                // We suspend the spontaneous messages as they cause troubles
+                spontaneousListenerEnabledOld = await this.SuspendSpontaneousListener();
 
-            pnlFirmwareUpdateprogress.Visibility = Visibility.Visible;
 
-            // The whole file is read into memory on the UI thread before the transfer starts, so
-            // the upload works on a fixed byte snapshot.
-            byte[] bytes = File.ReadAllBytes(this.FirmwareFilePath);
-            // The upload runs on a thread-pool thread so the UI stays responsive. Nothing awaits
-            // this task, so the handler returns at once. IsBusy stays true until the post-upgrade
-            // countdown ends or the failure branch clears it.
-            _ = Task.Run(async () =>
-            {
-                if (App.AppData.DeviceManager.FirmwareUpdate(bytes, progress =>
+                // We set IsBusy and wait to ensure the system had to update UI
+                await vm.ImpostaIsBusyTrue();
+
+
+                // We make sure the device is connected
+                if (!App.AppData.DeviceManager.IsConnected)
                 {
-                    // The progress callback is raised off the UI thread, so every control update
-                    // is posted back to the Dispatcher. BeginInvoke queues the update without
-                    // making the upload wait for it.
-                    Dispatcher.BeginInvoke(() =>
-                    {
-                        pbFirmwareUpdateProgress.Value = progress;
-                        lblFirmwareUpdateProgress.Text = $"{progress}%";
-                    });
-
-                }).Success)
-                {
-                    // This waits one second after a successful transfer before the UI is told the
-                    // upgrade finished and the reset is sent.
-                    await Task.Delay(1000);
-                    // Invoke blocks the worker until the UI thread has set 100% and started the
-                    // reset sequence.
-                    Dispatcher.Invoke(() =>
-                    {
-                        pbFirmwareUpdateProgress.Value = 100;
-                        lblFirmwareUpdateProgress.Text = "100%";
-                        Thread.Sleep(200);
-                        OnFirmwareUpgrade();
-                    });
+                    App.AppData.DeviceManager.Connect();
                 }
-                else
+
+                pnlFirmwareUpdateprogress.Visibility = Visibility.Visible;
+
+                // The whole file is read into memory on the UI thread before the transfer starts, so
+                // the upload works on a fixed byte snapshot.
+                byte[] bytes = File.ReadAllBytes(this.FirmwareFilePath);
+                // The upload runs on a thread-pool thread so the UI stays responsive, and the handler
+                // awaits it, so its exceptions reach the catch below. IsBusy stays true until the
+                // post-upgrade countdown ends or the failure branch or the catch clears it.
+                await Task.Run(async () =>
                 {
-                    Dispatcher.Invoke(() =>
+                    if (App.AppData.DeviceManager.FirmwareUpdate(bytes, progress =>
+                    {
+                        // The progress callback is raised off the UI thread, so every control update
+                        // is posted back to the Dispatcher. BeginInvoke queues the update without
+                        // making the upload wait for it.
+                        Dispatcher.BeginInvoke(() =>
                         {
-                            vm.IsBusy = false;
-                            App.ShowMessage("Connection error...", MessageType.Error);
+                            pbFirmwareUpdateProgress.Value = progress;
+                            lblFirmwareUpdateProgress.Text = $"{progress}%";
                         });
-                }
-            });
+
+                    }).Success)
+                    {
+                        // This waits one second after a successful transfer before the UI is told the
+                        // upgrade finished and the reset is sent.
+                        await Task.Delay(1000);
+                        // Invoke blocks the worker until the UI thread has set 100% and started the
+                        // reset sequence.
+                        Dispatcher.Invoke(() =>
+                        {
+                            pbFirmwareUpdateProgress.Value = 100;
+                            lblFirmwareUpdateProgress.Text = "100%";
+                            Thread.Sleep(200);
+                            OnFirmwareUpgrade();
+                        });
+                    }
+                    else
+                    {
+                        Dispatcher.Invoke(() =>
+                            {
+                                vm.IsBusy = false;
+                                App.ShowMessage("Connection error...", MessageType.Error);
+                            });
+                    }
+                });
+            }
+            catch (Exception ex)
+            {
+                vm.IsBusy = false;
+                App.ShowMessage("An error occurred...", MessageType.Error);
+            }
+            finally
+            {
+                // Restoring later listener
+                await this.RestoreSpontaneousListener(spontaneousListenerEnabledOld);
+            }
         }
 
         #endregion

@@ -88,7 +88,7 @@ namespace ElsaBex
                 {
                     From = 0,
                     To = 1,
-                    BeginTime = TimeSpan.FromMilliseconds(beginSplashH.Microseconds + logoYAnimation.Duration.TimeSpan.Milliseconds + 1200),
+                    BeginTime = TimeSpan.FromMilliseconds(beginSplashH.TotalMilliseconds + logoYAnimation.Duration.TimeSpan.Milliseconds + 1200),
                     Duration = TimeSpan.FromMilliseconds(300),
                     EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseIn }
                 };
@@ -163,7 +163,8 @@ namespace ElsaBex
 
         /// <summary>
         /// Async void handler, so the catch below must swallow every exception; otherwise it would
-        /// escape to the dispatcher. Any exception only hides the overlay and shows no message.
+        /// escape to the dispatcher. Any exception hides the overlay and shows that the connection
+        /// failed.
         /// </summary>
         async private void btnConnectTCP_Click(object sender, RoutedEventArgs e)
         {
@@ -239,6 +240,7 @@ namespace ElsaBex
             catch
             {
                 LoadingOverlay.Visibility = Visibility.Collapsed;
+                App.ShowMessage("Connection failed.", MessageType.Error);
             }
         }
 
@@ -288,7 +290,7 @@ namespace ElsaBex
                     await Task.Delay(200);
 
                     // Channel and baud rate come from the selected entries' Value fields; if no
-                    // entry is selected, .Value throws and the catch below only hides the overlay.
+                    // entry is selected, .Value throws and the catch below reports the failure.
                     ISenderConfig config = new SenderConfigCanJ1939(
                             masterId,
                             deviceId,
@@ -330,6 +332,7 @@ namespace ElsaBex
             catch
             {
                 LoadingOverlay.Visibility = Visibility.Collapsed;
+                App.ShowMessage("Connection failed.", MessageType.Error);
             }
         }
 

@@ -267,8 +267,9 @@ namespace ElsaBex
             {
                 SerialPort.GetPortNames();
 
-                var portInfos = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE Name LIKE '%(COM%'")
-                           .Get()
+                using var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE Name LIKE '%(COM%'");
+                using var results = searcher.Get();
+                var portInfos = results
                            .Cast<ManagementObject>()
                            .Select(mo => mo["Name"]?.ToString())
                            .Where(name => !string.IsNullOrWhiteSpace(name))

@@ -861,8 +861,9 @@ public class vm0_Main : INotifyPropertyChanged
 
     public void UpdateDatabaseTags(List<DatabaseTagInfo> newlyRead)
     {
-        // 1) Index new readings by EPC
+        // 1) Index new readings by EPC; an EPC read twice in the batch is kept once
         var incomingDict = newlyRead
+            .DistinctBy(t => BitConverter.ToString(t.Epc))
             .ToDictionary(
                 t => BitConverter.ToString(t.Epc)
             );
@@ -1118,9 +1119,9 @@ public class vm0_Main : INotifyPropertyChanged
             EpcCRCDisplay = string.Join(" ", EpcCRC.Select(x => x.ToString("X2")));
 
             // The display strings are computed once here. Later changes to Epc, Rssi or
-            // AntennaNumber do not refresh them. Rssi is a byte, so it prints as 0..255, for
-            // example "200 dBm".
-            RssiDisplay = Rssi.HasValue ? $"{Rssi} dBm" : "N/A";
+            // AntennaNumber do not refresh them. Rssi is a signed byte, so 200 (0xC8) prints as
+            // "-56 dBm".
+            RssiDisplay = Rssi.HasValue ? $"{(sbyte)Rssi.Value} dBm" : "N/A";
             AntennaDisplay = AntennaNumber?.ToString() ?? "N/A";
         }
 
@@ -1247,8 +1248,8 @@ public class vm0_Main : INotifyPropertyChanged
             EpcCRCDisplay = string.Join(" ", EpcCRC.Select(x => x.ToString("X2")));
 
             // This is computed once, like RssiDisplay in InventoryTagInfo. The byte prints
-            // unsigned, 0..255.
-            RssiDisplay = Rssi.HasValue ? $"{Rssi} dBm" : "N/A";
+            // signed, -128..127.
+            RssiDisplay = Rssi.HasValue ? $"{(sbyte)Rssi.Value} dBm" : "N/A";
             AntennaDisplay = AntennaNumber?.ToString() ?? "N/A";
         }
 
