@@ -159,7 +159,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             ManagerResult<FirmwareVersionData> result = new ManagerResult<FirmwareVersionData>();
             try
             {
-                byte commandCode = 0x34;
+                byte commandCode = UhfReaderCommandCode.ReadFirmwareVersion;
                 CommandResponse response = _commandManager.ExecuteCommand(commandCode);
 
                 if (!response.Success)
@@ -174,7 +174,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = errorMessage;
-                    result.MessageCode = -202;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                     return result;
                 }
 
@@ -192,7 +192,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = "FirmwareVersion payload missing.";
-                    result.MessageCode = -205;
+                    result.MessageCode = UhfReaderManagerErrorCodes.CorruptedResponse;
                     return result;
                 }
 
@@ -208,7 +208,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             catch (Exception ex)
             {
                 result.Success = false;
-                result.MessageCode = -299;
+                result.MessageCode = UhfReaderManagerErrorCodes.GenericException;
                 result.Message = $"Exception during GetFirmwareVersion: {ex.Message}";
             }
 
@@ -274,14 +274,14 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = "Command execution failed.";
-                    result.MessageCode = -204;
+                    result.MessageCode = UhfReaderManagerErrorCodes.DeviceCommandError;
                 }
             }
             catch (Exception ex)
             {
                 result.Success = false;
                 result.Message = $"Exception during FirmwareUpdate: {ex.Message}";
-                result.MessageCode = -299; // ZalriVia SDK Errors        
+                result.MessageCode = UhfReaderManagerErrorCodes.GenericException; // ZalriVia SDK Errors        
             }
             return result;
         }
@@ -293,7 +293,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
         /// </summary>
         public ManagerResultBase FirmwareUpdateStandard(byte[] binaryByteCode, Action<int> progressCallback)
         {
-            byte commandCode = 0x33;
+            byte commandCode = UhfReaderCommandCode.FirmwareUpdate;
             ManagerResultBase result = new ManagerResultBase();
 
             try
@@ -304,7 +304,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = "Firmware binary is empty.";
-                    result.MessageCode = -203;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidInput;
                     return result;
                 }
 
@@ -352,7 +352,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                     {
                         result.Success = false;
                         result.Message = errorMessage;
-                        result.MessageCode = -202;
+                        result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                         return result;
                     }
 
@@ -388,7 +388,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = "Empty response after firmware update.";
-                    result.MessageCode = -205;
+                    result.MessageCode = UhfReaderManagerErrorCodes.CorruptedResponse;
                     return result;
                 }
 
@@ -398,7 +398,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             {
                 result.Success = false;
                 result.Message = $"Exception during FirmwareUpdate: {ex.Message}";
-                result.MessageCode = -299; // ZalriVia SDK Errors
+                result.MessageCode = UhfReaderManagerErrorCodes.GenericException; // ZalriVia SDK Errors
             }
 
             return result;
@@ -406,7 +406,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
 
         public ManagerResultBase DeviceReset()
         {
-            byte commandCode = 0x30;
+            byte commandCode = UhfReaderCommandCode.DeviceReset;
             ManagerResultBase result = new ManagerResultBase();
             try
             {
@@ -424,7 +424,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = errorMessage;
-                    result.MessageCode = -202;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                     return result;
                 }
 
@@ -441,7 +441,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             {
                 result.Success = false;
                 result.Message = $"Exception during ResetDevice: {ex.Message}";
-                result.MessageCode = -299; // ZalriVia SDK Errors        
+                result.MessageCode = UhfReaderManagerErrorCodes.GenericException; // ZalriVia SDK Errors        
             }
 
             return result;
@@ -449,7 +449,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
 
         public ManagerResultBase SetDeviceActivationState(bool isActive)
         {
-            byte commandCode = 0x39;
+            byte commandCode = UhfReaderCommandCode.SetActivationStatus;
             ManagerResultBase result = new ManagerResultBase();
             try
             {
@@ -470,7 +470,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = errorMessage;
-                    result.MessageCode = -202;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                     return result;
                 }
 
@@ -487,7 +487,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             {
                 result.Success = false;
                 result.Message = $"Exception during SetDeviceActivationState: {ex.Message}";
-                result.MessageCode = -299; // ZalriVia SDK Errors        
+                result.MessageCode = UhfReaderManagerErrorCodes.GenericException; // ZalriVia SDK Errors        
             }
 
             return result;
@@ -495,7 +495,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
 
         public ManagerResult<ReflectedPowerData> ReadReflectedPower(byte antennaNumber)
         {
-            byte commandCode = 0xFE;
+            byte commandCode = UhfReaderCommandCode.ReadReflectedPower;
             ManagerResult<ReflectedPowerData> result = new ManagerResult<ReflectedPowerData>();
             try
             {
@@ -516,7 +516,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = errorMessage;
-                    result.MessageCode = -202;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                     return result;
                 }
 
@@ -532,7 +532,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = "Empty or invalid reflected power response.";
-                    result.MessageCode = -205;
+                    result.MessageCode = UhfReaderManagerErrorCodes.CorruptedResponse;
                     return result;
                 }
 
@@ -549,7 +549,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             {
                 result.Success = false;
                 result.Message = $"Exception during ReadReflectedPower: {ex.Message}";
-                result.MessageCode = -299; // ZalriVia SDK Errors        
+                result.MessageCode = UhfReaderManagerErrorCodes.GenericException; // ZalriVia SDK Errors        
             }
 
             return result;
@@ -557,7 +557,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
 
         public ManagerResultBase PerformAntennasAutotuning()
         {
-            byte commandCode = 0xD4;
+            byte commandCode = UhfReaderCommandCode.AutoTuningAntennas;
             ManagerResultBase result = new ManagerResultBase();
             try
             {
@@ -575,7 +575,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = errorMessage;
-                    result.MessageCode = -202;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                     return result;
                 }
 
@@ -592,7 +592,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             {
                 result.Success = false;
                 result.Message = $"Exception during PerformAntennasAutotuning: {ex.Message}";
-                result.MessageCode = -299; // ZalriVia SDK Errors        
+                result.MessageCode = UhfReaderManagerErrorCodes.GenericException; // ZalriVia SDK Errors        
             }
 
             return result;
@@ -600,7 +600,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
 
         public ManagerResultBase WriteROMParameters<T>(ROMSections section, T data) where T : IROMParameters, new()
         {
-            byte commandCode = 0x3D;
+            byte commandCode = UhfReaderCommandCode.WriteRomParameters;
             ManagerResultBase result = new ManagerResultBase();
             try
             {
@@ -610,7 +610,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = "ROM parameter data is null.";
-                    result.MessageCode = -203;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidInput;
                     return result;
                 }
 
@@ -619,7 +619,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = "ROM parameter data serialization failed.";
-                    result.MessageCode = -203;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidInput;
                     return result;
                 }
 
@@ -642,7 +642,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = errorMessage;
-                    result.MessageCode = -202;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                     return result;
                 }
 
@@ -659,7 +659,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             {
                 result.Success = false;
                 result.Message = $"Exception during WriteROMParameters: {ex.Message}";
-                result.MessageCode = -299; // ZalriVia SDK Errors        
+                result.MessageCode = UhfReaderManagerErrorCodes.GenericException; // ZalriVia SDK Errors        
             }
 
             return result;
@@ -667,7 +667,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
 
         public ManagerResult<T> ReadROMParameters<T>(ROMSections section) where T : IROMParameters, new()
         {
-            byte commandCode = 0x3E;
+            byte commandCode = UhfReaderCommandCode.ReadRomParameters;
             ManagerResult<T> result = new ManagerResult<T>();
             try
             {
@@ -687,7 +687,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = errorMessage;
-                    result.MessageCode = -202;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                     return result;
                 }
 
@@ -706,7 +706,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = "Empty or invalid reflected power response.";
-                    result.MessageCode = -205;
+                    result.MessageCode = UhfReaderManagerErrorCodes.CorruptedResponse;
                     return result;
                 }
 
@@ -720,7 +720,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             {
                 result.Success = false;
                 result.Message = $"Exception during ReadROMParameters: {ex.Message}";
-                result.MessageCode = -299; // ZalriVia SDK Errors        
+                result.MessageCode = UhfReaderManagerErrorCodes.GenericException; // ZalriVia SDK Errors        
             }
 
             return result;
@@ -728,7 +728,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
 
         public ManagerResultBase ResetROMParametersToDefault(ROMSections section)
         {
-            byte commandCode = 0x31;
+            byte commandCode = UhfReaderCommandCode.ResetRomParametersToDefault;
             ManagerResultBase result = new ManagerResultBase();
             try
             {
@@ -747,7 +747,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = errorMessage;
-                    result.MessageCode = -202;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                     return result;
                 }
 
@@ -764,7 +764,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             {
                 result.Success = false;
                 result.Message = $"Exception during ResetROMParametersToDefault: {ex.Message}";
-                result.MessageCode = -299; // ZalriVia SDK Errors        
+                result.MessageCode = UhfReaderManagerErrorCodes.GenericException; // ZalriVia SDK Errors        
             }
 
             return result;
@@ -772,7 +772,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
 
         public ManagerResult<InventoryData> GetInventory(bool includeAntenna, bool includeRSSI)
         {
-            byte commandCode = 0x18;
+            byte commandCode = UhfReaderCommandCode.GetInventory;
             ManagerResult<InventoryData> result = new ManagerResult<InventoryData>();
             try
             {
@@ -802,7 +802,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = errorMessage;
-                    result.MessageCode = -202;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                     return result;
                 }
 
@@ -815,7 +815,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
 
                 // Records are parsed with the same flags used in the request. They must match what
                 // the device sends, or every field after the first record shifts.
-                int offset = 4;
+                int offset = ResponseOffset;
                 InventoryData inventoryData = new InventoryData();
 
                 // Each record holds an EPC length in words, the EPC, and then the optional antenna
@@ -832,7 +832,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                     {
                         result.Success = false;
                         result.Message = errorMessage;
-                        result.MessageCode = -205;
+                        result.MessageCode = UhfReaderManagerErrorCodes.CorruptedResponse;
                         result.Data = inventoryData;
                         return result;
                     }
@@ -868,7 +868,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             {
                 result.Success = false;
                 result.Message = $"Exception during GetInventory: {ex.Message}";
-                result.MessageCode = -299; // ZalriVia SDK Errors        
+                result.MessageCode = UhfReaderManagerErrorCodes.GenericException; // ZalriVia SDK Errors        
             }
 
             return result;
@@ -876,7 +876,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
 
         public ManagerResult<InventoryData> ReadBufferData(byte maxRecords, bool deleteAfterReading)
         {
-            byte commandCode = 0x06;
+            byte commandCode = UhfReaderCommandCode.ReadBufferData;
             ManagerResult<InventoryData> result = new ManagerResult<InventoryData>();
             try
             {
@@ -904,7 +904,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = errorMessage;
-                    result.MessageCode = -202;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                     return result;
                 }
 
@@ -917,7 +917,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
 
                 // Buffer records always carry both antenna and RSSI bytes, unlike GetInventory
                 // where the flags decide.
-                int offset = 4;
+                int offset = ResponseOffset;
                 InventoryData inventoryData = new InventoryData();
 
                 while (offset < response.RawData.Length)
@@ -930,7 +930,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                     {
                         result.Success = false;
                         result.Message = errorMessage;
-                        result.MessageCode = -205;
+                        result.MessageCode = UhfReaderManagerErrorCodes.CorruptedResponse;
                         result.Data = inventoryData;
                         return result;
                     }
@@ -958,7 +958,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             {
                 result.Success = false;
                 result.Message = $"Exception during ReadBufferData: {ex.Message}";
-                result.MessageCode = -299; // ZalriVia SDK Errors        
+                result.MessageCode = UhfReaderManagerErrorCodes.GenericException; // ZalriVia SDK Errors        
             }
 
             return result;
@@ -969,7 +969,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             ManagerResult<long> result = new ManagerResult<long>();
             try
             {
-                byte commandCode = 0x07;
+                byte commandCode = UhfReaderCommandCode.ReadBufferDataCount;
                 CommandResponse response = _commandManager.ExecuteCommand(commandCode);
 
                 if (!response.Success)
@@ -984,7 +984,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = errorMessage;
-                    result.MessageCode = -202;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                     return result;
                 }
 
@@ -1000,7 +1000,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = "ReadBufferDataCount payload missing.";
-                    result.MessageCode = -205;
+                    result.MessageCode = UhfReaderManagerErrorCodes.CorruptedResponse;
                     return result;
                 }
 
@@ -1015,7 +1015,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             catch (Exception ex)
             {
                 result.Success = false;
-                result.MessageCode = -299;
+                result.MessageCode = UhfReaderManagerErrorCodes.GenericException;
                 result.Message = $"Exception during ReadBufferDataCount: {ex.Message}";
             }
 
@@ -1024,7 +1024,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
 
         public ManagerResultBase ResetBuffer()
         {
-            byte commandCode = 0x08;
+            byte commandCode = UhfReaderCommandCode.ResetBuffer;
             ManagerResultBase result = new ManagerResultBase();
             try
             {
@@ -1042,7 +1042,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = errorMessage;
-                    result.MessageCode = -202;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                     return result;
                 }
 
@@ -1059,7 +1059,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             {
                 result.Success = false;
                 result.Message = $"Exception during ResetBuffer: {ex.Message}";
-                result.MessageCode = -299; // ZalriVia SDK Errors        
+                result.MessageCode = UhfReaderManagerErrorCodes.GenericException; // ZalriVia SDK Errors        
             }
 
             return result;
@@ -1070,7 +1070,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             byte[] password,
             byte[] newEpcValue)
         {
-            byte commandCode = 0x1E;
+            byte commandCode = UhfReaderCommandCode.ProgramTagEpc;
             ManagerResultBase result = new ManagerResultBase();
 
             try
@@ -1082,7 +1082,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = "Invalid input parameters for ProgramTagEpc.";
-                    result.MessageCode = -203;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidInput;
                     return result;
                 }
 
@@ -1114,7 +1114,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = errorMessage;
-                    result.MessageCode = -202;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                     return result;
                 }
 
@@ -1131,7 +1131,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             {
                 result.Success = false;
                 result.Message = $"Exception during ProgramTagEpc: {ex.Message}";
-                result.MessageCode = -299; // ZalriVia SDK Errors
+                result.MessageCode = UhfReaderManagerErrorCodes.GenericException; // ZalriVia SDK Errors
             }
 
             return result;
@@ -1147,7 +1147,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             uint startAddress,
             byte wordCount)
         {
-            byte commandCode = 0x19;
+            byte commandCode = UhfReaderCommandCode.ReadTagData;
             ManagerResult<TagData> result = new ManagerResult<TagData>();
 
             try
@@ -1158,7 +1158,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = "Invalid input parameters for ReadTagData.";
-                    result.MessageCode = -203;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidInput;
                     return result;
                 }
 
@@ -1194,7 +1194,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = errorMessage;
-                    result.MessageCode = -202;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                     return result;
                 }
 
@@ -1212,7 +1212,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = "Empty or invalid reflected power response.";
-                    result.MessageCode = -205;
+                    result.MessageCode = UhfReaderManagerErrorCodes.CorruptedResponse;
                     return result;
                 }
 
@@ -1224,7 +1224,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = $"ReadTagData command failed.";
-                    result.MessageCode = -205;
+                    result.MessageCode = UhfReaderManagerErrorCodes.CorruptedResponse;
                     return result;
                 }
 
@@ -1246,7 +1246,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             {
                 result.Success = false;
                 result.Message = $"Exception during ReadTagData: {ex.Message}";
-                result.MessageCode = -299; // ZalriVia SDK Errors
+                result.MessageCode = UhfReaderManagerErrorCodes.GenericException; // ZalriVia SDK Errors
             }
 
             return result;
@@ -1262,7 +1262,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             uint startAddress,
             List<byte[]> listBlocksToWrite)
         {
-            byte commandCode = 0x1A;
+            byte commandCode = UhfReaderCommandCode.WriteTagData;
             ManagerResultBase result = new ManagerResultBase();
 
             try
@@ -1277,7 +1277,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = "Invalid input parameters for WriteTagData.";
-                    result.MessageCode = -203;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidInput;
                     return result;
                 }
 
@@ -1320,7 +1320,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = errorMessage;
-                    result.MessageCode = -202;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                     return result;
                 }
 
@@ -1337,7 +1337,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             {
                 result.Success = false;
                 result.Message = $"Exception during WriteTagData: {ex.Message}";
-                result.MessageCode = -299; // ZalriVia SDK Errors
+                result.MessageCode = UhfReaderManagerErrorCodes.GenericException; // ZalriVia SDK Errors
             }
 
             return result;
@@ -1345,7 +1345,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
 
         public ManagerResultBase KillTag(byte[] currentEpc, byte[] killPassword)
         {
-            byte commandCode = 0x1C;
+            byte commandCode = UhfReaderCommandCode.KillTag;
             ManagerResultBase result = new ManagerResultBase();
 
             try
@@ -1357,7 +1357,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = "Invalid input parameters for KillTag.";
-                    result.MessageCode = -203;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidInput;
                     return result;
                 }
 
@@ -1383,7 +1383,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 {
                     result.Success = false;
                     result.Message = errorMessage;
-                    result.MessageCode = -202;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                     return result;
                 }
 
@@ -1400,7 +1400,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             {
                 result.Success = false;
                 result.Message = $"Exception during KillTag: {ex.Message}";
-                result.MessageCode = -299; // ZalriVia SDK Errors
+                result.MessageCode = UhfReaderManagerErrorCodes.GenericException; // ZalriVia SDK Errors
             }
 
             return result;
@@ -1423,7 +1423,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             status = 0xFF;
 
             // Four bytes are the smallest frame that holds both the length field and the status.
-            if (response == null || response.Length < 4)
+            if (response == null || response.Length < ResponseOffset)
             {
                 errorMessage = "Response too short.";
                 return false;
