@@ -286,10 +286,9 @@ namespace ElsaBex.DLL2.Senders
                             int totalBytes = msg.DATA[1] | (msg.DATA[2] << 8);
                             int totalPackets = msg.DATA[3];
 
-                            byte key = sourceAddress;
                             // A new BAM from the same source replaces any stream that has not
                             // finished.
-                            _bamBuffer[key] = new IncomingBam
+                            _bamBuffer[sourceAddress] = new IncomingBam
                             {
                                 SourceAddress = sourceAddress,
                                 PF = msg.DATA[6],
@@ -301,10 +300,8 @@ namespace ElsaBex.DLL2.Senders
                         }
                         else if (pduType == PDU_TYPE_TP && msg.LEN >= 2) // DT Frame (Data Transfer)
                         {
-                            byte key = sourceAddress;
-                            if (_bamBuffer.TryGetValue(key, out var bam))
+                            if (_bamBuffer.TryGetValue(sourceAddress, out var bam))
                             {
-                                byte seq = msg.DATA[0];
                                 // Standard BAM: exclusively 7 bytes from Byte 1 to Byte 7.
                                 int takeLen = msg.LEN - 1;
                                 bam.Data.AddRange(msg.DATA.Skip(1).Take(takeLen));
@@ -315,18 +312,18 @@ namespace ElsaBex.DLL2.Senders
                                 {
                                     // Finita la ricezione della PGN !
                                     var finalPayload = bam.Data.Take(bam.ExpectedBytes).ToArray();
-                                    _bamBuffer.Remove(key);
+                                    _bamBuffer.Remove(sourceAddress);
 
                                     // PF 255 counts as the generic broadcast. Any other PF is
                                     // reported as a standard message with its PF and PS.
                                     if (bam.PF < 255)
                                     {
-                                        var e = new SenderMessageReceivedEventArgs(key, finalPayload, SenderMessageType.Standard, standardType: bam.PF, standardSubType: bam.PS);
+                                        var e = new SenderMessageReceivedEventArgs(sourceAddress, finalPayload, SenderMessageType.Standard, standardType: bam.PF, standardSubType: bam.PS);
                                         SpontaneousMessageReceived?.Invoke(this, e);
                                     }
                                     else
                                     {
-                                        var e = new SenderMessageReceivedEventArgs(key, finalPayload, SenderMessageType.Generic, standardType: 255);
+                                        var e = new SenderMessageReceivedEventArgs(sourceAddress, finalPayload, SenderMessageType.Generic, standardType: 255);
                                         SpontaneousMessageReceived?.Invoke(this, e);
                                     }
                                 }
@@ -389,30 +386,30 @@ namespace ElsaBex.DLL2.Senders
                 else
                 {
                     byte ps = 0;
-                    byte pf = 239;
-                    byte priority = 0;
+                    byte pf = PDU_TYPE_CUSTOM_1;
+                    byte dataPage = 0;
 
                     ushort byteTotal = taskData.DataLength;
                     // For example, 20 bytes need ceil(20/7) = 3 packets. The cast to byte limits
                     // this to 255 packets, or 1785 bytes.
                     byte packetTotal = (byte)Math.Ceiling(byteTotal / 7d);
-                    byte DestinationAddress = 255;
+                    byte maxPackets = 255;
                     // TP.CM RTS is sent with priority 7, from the master to the ECU.
-                    uint DestinationId = this.GetId29(236, 7, this.ECUAddress, this.MasterAddress);
+                    uint rtsId = this.GetId29(PDU_TYPE_CM, 7, this.ECUAddress, this.MasterAddress);
                     // RTS layout: control 16, size LSB and MSB, packet count, the max-packets
                     // field set to 255, then three PGN bytes.
                     byte[] payload = new byte[]
                     {
-                        16,
+                        CM_CTRL_RTS,
                         GetLSB(byteTotal),
                         GetMSB(byteTotal),
                         packetTotal,
-                        DestinationAddress,
+                        maxPackets,
                         ps,
                         pf,
-                        priority
+                        dataPage
                     };
-                    TPCANMsg canMsg = GetCanMsg(DestinationId, payload);
+                    TPCANMsg canMsg = GetCanMsg(rtsId, payload);
                     status = PCANBasic.Write(pcanChannel, ref canMsg);
                     LogProgress(FormatMsg(MessageType.TX, canMsg.ID, canMsg.DATA, $"RTS - Tot. byte: {byteTotal} - Tot. packets: {packetTotal}", canMsg.LEN));
 
@@ -441,17 +438,17 @@ namespace ElsaBex.DLL2.Senders
                         }
 
                         // and wait for CTS from ECU
-                        uint inSa = (uint)(inMsg.ID & 0xFF);
+                        uint inSa = inMsg.ID & 0xFF;
                         uint inPdu = (inMsg.ID >> 16) & 0xFF;
 
                         // CTS
-                        if (packetsToSend == 0 && inPdu == 236 && inSa == ECUAddress && inMsg.DATA[0] == 17)
+                        if (packetsToSend == 0 && inPdu == PDU_TYPE_CM && inSa == ECUAddress && inMsg.DATA[0] == CM_CTRL_CTS)
                         {
                             packetsToSend = inMsg.DATA[1]; //numero pacchetti da inviare
                         }
                         // Control byte 19 (end-of-message ACK) is accepted only after every packet
                         // has been sent.
-                        if (packetIndex >= packetTotal && inPdu == 236 && inSa == ECUAddress && inMsg.DATA[0] == 19)
+                        if (packetIndex >= packetTotal && inPdu == PDU_TYPE_CM && inSa == ECUAddress && inMsg.DATA[0] == CM_CTRL_ACK)
                         {
                             break;
                         }
@@ -500,7 +497,7 @@ namespace ElsaBex.DLL2.Senders
                     int byteTotal = 0;
                     byte packetIndex = 0;
                     byte PgnPf = 0; byte PgnPs = 0; byte PgnDataPage = 0;
-                    byte TpCmPriority = 1;
+                    byte TpCmMaxPackets = 1;
 
                     DateTime responseUntil = DateTime.Now.AddSeconds(10);
                     while (DateTime.Now < responseUntil)
@@ -521,11 +518,11 @@ namespace ElsaBex.DLL2.Senders
                         }
 
                         // Check if the received message is for this handle
-                        uint responseSa = (uint)(responseMsg.ID & 0xFF);
+                        uint responseSa = responseMsg.ID & 0xFF;
                         uint responsePdu = (responseMsg.ID >> 16) & 0xFF;
 
                         // 1. Risposta ad innesco single-frame: INTERROMPI IMMEDIATAMENTE
-                        if (!handshakeStarted && (responsePdu == 239 || responsePdu == 255) && responseSa == ECUAddress)
+                        if (!handshakeStarted && (responsePdu == PDU_TYPE_CUSTOM_1 || responsePdu == PDU_TYPE_CUSTOM_2) && responseSa == ECUAddress)
                         {
                             responseData.AddRange(responseMsg.DATA.Take(responseMsg.LEN));
                             LogProgress(FormatMsg(MessageType.RX, responseMsg.ID, responseMsg.DATA, null, responseMsg.LEN));
@@ -534,7 +531,7 @@ namespace ElsaBex.DLL2.Senders
                         }
 
                         // 2. Handshake J1939 RTS-CTS inbounds
-                        if (!handshakeStarted && responsePdu == 236 && responseSa == ECUAddress && responseMsg.DATA[0] == 16)
+                        if (!handshakeStarted && responsePdu == PDU_TYPE_CM && responseSa == ECUAddress && responseMsg.DATA[0] == CM_CTRL_RTS)
                         {
                             handshakeStarted = true;
                             // For example, bytes 0x14 0x00 give 20 bytes.
@@ -542,14 +539,14 @@ namespace ElsaBex.DLL2.Senders
                             packetsToReceive = responseMsg.DATA[3];
                             // The RTS max-packets field is echoed back as the packets-per-CTS
                             // value.
-                            TpCmPriority = responseMsg.DATA[4];
-                            PgnPf = responseMsg.DATA[5];
-                            PgnPs = responseMsg.DATA[6];
+                            TpCmMaxPackets = responseMsg.DATA[4];
+                            PgnPs = responseMsg.DATA[5];
+                            PgnPf = responseMsg.DATA[6];
                             PgnDataPage = responseMsg.DATA[7];
                             packetIndex = 0;
-                            LogProgress(FormatMsg(MessageType.RX, responseMsg.ID, responseMsg.DATA, $"Tot bytes: {byteTotal} - Tot packets: {packetsToReceive} - PGN: {PgnPf.ToString("X2") + PgnPs.ToString("X2") + PgnDataPage.ToString("X2")}", responseMsg.LEN));
+                            LogProgress(FormatMsg(MessageType.RX, responseMsg.ID, responseMsg.DATA, $"Tot bytes: {byteTotal} - Tot packets: {packetsToReceive} - PGN: {PgnPs.ToString("X2") + PgnPf.ToString("X2") + PgnDataPage.ToString("X2")}", responseMsg.LEN));
                         }
-                        else if (handshakeStarted && responsePdu == 235 && responseSa == ECUAddress && responseMsg.DATA[0] > 0)
+                        else if (handshakeStarted && responsePdu == PDU_TYPE_TP && responseSa == ECUAddress && responseMsg.DATA[0] > 0)
                         {
                             var packetOrder = responseMsg.DATA[0];
                             // The sequence number is taken as the current position and the data is
@@ -567,18 +564,17 @@ namespace ElsaBex.DLL2.Senders
                             // packets starting at 1.
                             if (packetIndex < packetsToReceive && packetIndex == 0)
                             {
-                                byte TpCmPacketsToSend = TpCmPriority;
                                 byte nextSequenceNumber = (byte)(packetIndex + 1);
-                                uint newStatusID = this.GetId29(236, 7, this.ECUAddress, this.MasterAddress);
+                                uint newStatusID = this.GetId29(PDU_TYPE_CM, 7, this.ECUAddress, this.MasterAddress);
                                 byte[] clearToSend = new byte[]
                                 {
-                                17,
+                                CM_CTRL_CTS,
                                 packetsToReceive,
                                 nextSequenceNumber,
-                                TpCmPacketsToSend,
+                                TpCmMaxPackets,
                                 255, //reserved to 0xFF
-                                PgnPf,
                                 PgnPs,
+                                PgnPf,
                                 PgnDataPage
                                 };
                                 TPCANMsg newStatusMsg = this.GetCanMsg(newStatusID, clearToSend);
@@ -587,16 +583,16 @@ namespace ElsaBex.DLL2.Senders
                             }
                             else if (packetIndex >= packetsToReceive)
                             {
-                                uint newStatusID = this.GetId29(236, 7, this.ECUAddress, this.MasterAddress);
+                                uint newStatusID = this.GetId29(PDU_TYPE_CM, 7, this.ECUAddress, this.MasterAddress);
                                 byte[] messageReceived = new byte[]
                                 {
-                                19,
+                                CM_CTRL_ACK,
                                 GetLSB(byteTotal),
                                 GetMSB(byteTotal),
                                 packetsToReceive,
                                 255,
-                                PgnPf,
                                 PgnPs,
+                                PgnPf,
                                 PgnDataPage
                                 };
                                 TPCANMsg newStatusMsg = this.GetCanMsg(newStatusID, messageReceived);
