@@ -20,7 +20,8 @@ namespace ElsaBex.DLL2.L2_VendorProtocols.Synorio
 
         /// <summary>
         /// Command code whose reply is awaited, or null when none is pending; set and cleared under
-        /// _lock, which the receive handler holds. _lock2 lets one command at a time send and wait.
+        /// _lock, which the receive handler holds. _commandLock lets one command at a time send and
+        /// wait.
         /// </summary>
         private byte? _commandCodeWaitingForResponse = null;
         private byte[] _response = null;
@@ -29,13 +30,13 @@ namespace ElsaBex.DLL2.L2_VendorProtocols.Synorio
         private readonly object _lock = new object();
 
 
-        private readonly object _lock2 = new object();
+        private readonly object _commandLock = new object();
 
 
         public SynorioCommandManager(ISenderConfig senderConfig) : base(senderConfig)
         {
-            if (Sender is SenderTcp)
-                ((SenderTcp)Sender).BytesReceived += SynorioCommandManager_BytesReceived;
+            if (Sender is SenderTcp senderTcp)
+                senderTcp.BytesReceived += SynorioCommandManager_BytesReceived;
 
             _packetWrapper = new SynorioStandardPacketWrapper(senderConfig);
         }
@@ -51,8 +52,9 @@ namespace ElsaBex.DLL2.L2_VendorProtocols.Synorio
                 if (Sender is SenderTcp)
                 {
                     // State is reset before sending so a reply arriving right after the write is
-                    // not lost. The wait happens inside _lock2, so a second command waits its turn.
-                    lock (_lock2)
+                    // not lost. The wait happens inside _commandLock, so a second command waits its
+                    // turn.
+                    lock (_commandLock)
                     {
                         Debug_WriteLine("[ExecuteCommand] Lock Start");
                         lock (_lock)
@@ -211,7 +213,7 @@ namespace ElsaBex.DLL2.L2_VendorProtocols.Synorio
                         continue;
                     }
 
-                    var match = true;
+                    var isSpontaneous = true;
 
                     // Byte 2 of the decoded payload is the command code, after the two length
                     // bytes. Only the first frame with that code fills the pending reply; every
@@ -220,10 +222,10 @@ namespace ElsaBex.DLL2.L2_VendorProtocols.Synorio
                         _response == null &&
                         byteArray[2] == _commandCodeWaitingForResponse)
                     {
-                        match = false;
+                        isSpontaneous = false;
                     }
 
-                    if (!match)
+                    if (!isSpontaneous)
                     {
                         Debug_WriteLine("[BytesReceived] Cmd " + _commandCodeWaitingForResponse.Value.ToString("X2") + ": Set _responseReady");
                         // === Pacchetto pulito: segnalo che la risposta è arrivata
@@ -424,9 +426,9 @@ namespace ElsaBex.DLL2.L2_VendorProtocols.Synorio
 
             byte[] asciiDeviceId = new byte[2];
             // Only a TCP config supplies a device ID; otherwise the two ID bytes stay 0x00.
-            if (_config is SenderConfigTcp)
+            if (_config is SenderConfigTcp tcpConfig)
             {
-                var deviceId = ((SenderConfigTcp)_config).DeviceId;
+                var deviceId = tcpConfig.DeviceId;
                 asciiDeviceId = Encoding.ASCII.GetBytes(deviceId.ToString("X2"));
             }
 
