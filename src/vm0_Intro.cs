@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Linq;
+using ElsaBex.DLL2.Senders.CanJ1939;
 
 namespace ElsaBex
 {
@@ -207,53 +208,52 @@ namespace ElsaBex
             SelectedStopBits = 1;
             SelectedParity = "None";
 
-            // Value is the code stored for each CAN speed, and Name is the text shown to the user.
-            // Every value must fit in a ushort (0 to 65535).
+            // Value is the PCAN-Basic code for each CAN speed, and Name is the text shown to the
+            // user.
             CAN_AvailableBaudRates = new ObservableCollection<CAN_BaudrateInfo>
             {
-                new CAN_BaudrateInfo{ Value = 20 , Name = "1 MBit/s"}, 
-                new CAN_BaudrateInfo{ Value = 22 , Name = "800 KBit/s" }, 
-                new CAN_BaudrateInfo{ Value = 28 , Name = "500 kBit/s"}, 
-                new CAN_BaudrateInfo{ Value = 284 , Name = "250 kBit/s"}, 
-                new CAN_BaudrateInfo{ Value = 796 , Name = "125 kBit/s"}, 
-                new CAN_BaudrateInfo{ Value = 5140 , Name = "47,619 KBit/s"}, 
-                new CAN_BaudrateInfo{ Value = 17199 , Name = "100 kBit/s"}, 
-                new CAN_BaudrateInfo{ Value = 18223 , Name = "50 kBit/s"}, 
-                new CAN_BaudrateInfo{ Value = 21295 , Name = "20 kBit/s"}, 
-                new CAN_BaudrateInfo{ Value = 26415 , Name = "10 kBit/s"}, 
-                new CAN_BaudrateInfo{ Value = 32639 , Name = "5 kBit/s" }, 
-                new CAN_BaudrateInfo{ Value = 34091 , Name = "83,333 KBit/s" },  
-                new CAN_BaudrateInfo{ Value = 35631 , Name = "33,333 KBit/s"}, 
-                new CAN_BaudrateInfo{ Value = 49998 , Name = "95,238 KBit/s"}
+                new CAN_BaudrateInfo{ Value = (ushort)SenderCanJ1939Baudrate.BAUD_1M, Name = "1 MBit/s"}, 
+                new CAN_BaudrateInfo{ Value = (ushort)SenderCanJ1939Baudrate.BAUD_800K, Name = "800 KBit/s" }, 
+                new CAN_BaudrateInfo{ Value = (ushort)SenderCanJ1939Baudrate.BAUD_500K, Name = "500 kBit/s"}, 
+                new CAN_BaudrateInfo{ Value = (ushort)SenderCanJ1939Baudrate.BAUD_250K, Name = "250 kBit/s"}, 
+                new CAN_BaudrateInfo{ Value = (ushort)SenderCanJ1939Baudrate.BAUD_125K, Name = "125 kBit/s"}, 
+                new CAN_BaudrateInfo{ Value = (ushort)SenderCanJ1939Baudrate.BAUD_47K, Name = "47,619 KBit/s"}, 
+                new CAN_BaudrateInfo{ Value = (ushort)SenderCanJ1939Baudrate.BAUD_100K, Name = "100 kBit/s"}, 
+                new CAN_BaudrateInfo{ Value = (ushort)SenderCanJ1939Baudrate.BAUD_50K, Name = "50 kBit/s"}, 
+                new CAN_BaudrateInfo{ Value = (ushort)SenderCanJ1939Baudrate.BAUD_20K, Name = "20 kBit/s"}, 
+                new CAN_BaudrateInfo{ Value = (ushort)SenderCanJ1939Baudrate.BAUD_10K, Name = "10 kBit/s"}, 
+                new CAN_BaudrateInfo{ Value = (ushort)SenderCanJ1939Baudrate.BAUD_5K, Name = "5 kBit/s" }, 
+                new CAN_BaudrateInfo{ Value = (ushort)SenderCanJ1939Baudrate.BAUD_83K, Name = "83,333 KBit/s" },  
+                new CAN_BaudrateInfo{ Value = (ushort)SenderCanJ1939Baudrate.BAUD_33K, Name = "33,333 KBit/s"}, 
+                new CAN_BaudrateInfo{ Value = (ushort)SenderCanJ1939Baudrate.BAUD_95K, Name = "95,238 KBit/s"}
             };
 
-            // The PCI channels use 65 to 72 and the USB channels use 81 to 88. Both runs are
-            // consecutive.
+            // Value is the PCAN-Basic channel handle, PCI bus 1 to 8 and USB bus 1 to 8.
             CAN_AvailableChannels = new ObservableCollection<CAN_ChannelInfo>
             { 
-                new CAN_ChannelInfo { Value = 65, Name ="PCI Bus 1"},
-                new CAN_ChannelInfo { Value = 66, Name ="PCI Bus 2"},
-                new CAN_ChannelInfo { Value = 67, Name ="PCI Bus 3"},
-                new CAN_ChannelInfo { Value = 68, Name ="PCI Bus 4"},
-                new CAN_ChannelInfo { Value = 69, Name ="PCI Bus 5"},
-                new CAN_ChannelInfo { Value = 70, Name ="PCI Bus 6"},
-                new CAN_ChannelInfo { Value = 71, Name ="PCI Bus 7"},
-                new CAN_ChannelInfo { Value = 72, Name ="PCI Bus 8"},
+                new CAN_ChannelInfo { Value = (ushort)SenderCanJ1939Channel.PCIBUS1, Name ="PCI Bus 1"},
+                new CAN_ChannelInfo { Value = (ushort)SenderCanJ1939Channel.PCIBUS2, Name ="PCI Bus 2"},
+                new CAN_ChannelInfo { Value = (ushort)SenderCanJ1939Channel.PCIBUS3, Name ="PCI Bus 3"},
+                new CAN_ChannelInfo { Value = (ushort)SenderCanJ1939Channel.PCIBUS4, Name ="PCI Bus 4"},
+                new CAN_ChannelInfo { Value = (ushort)SenderCanJ1939Channel.PCIBUS5, Name ="PCI Bus 5"},
+                new CAN_ChannelInfo { Value = (ushort)SenderCanJ1939Channel.PCIBUS6, Name ="PCI Bus 6"},
+                new CAN_ChannelInfo { Value = (ushort)SenderCanJ1939Channel.PCIBUS7, Name ="PCI Bus 7"},
+                new CAN_ChannelInfo { Value = (ushort)SenderCanJ1939Channel.PCIBUS8, Name ="PCI Bus 8"},
 
-                new CAN_ChannelInfo { Value = 81 , Name ="USB Bus 1" },
-                new CAN_ChannelInfo { Value = 82 , Name ="USB Bus 2" },
-                new CAN_ChannelInfo { Value = 83 , Name ="USB Bus 3" },
-                new CAN_ChannelInfo { Value = 84 , Name ="USB Bus 4" },
-                new CAN_ChannelInfo { Value = 85 , Name ="USB Bus 5" },
-                new CAN_ChannelInfo { Value = 86 , Name ="USB Bus 6" },
-                new CAN_ChannelInfo { Value = 87 , Name ="USB Bus 7" },
-                new CAN_ChannelInfo  { Value = 88 , Name ="USB Bus 8" }
+                new CAN_ChannelInfo { Value = (ushort)SenderCanJ1939Channel.USBBUS1, Name ="USB Bus 1" },
+                new CAN_ChannelInfo { Value = (ushort)SenderCanJ1939Channel.USBBUS2, Name ="USB Bus 2" },
+                new CAN_ChannelInfo { Value = (ushort)SenderCanJ1939Channel.USBBUS3, Name ="USB Bus 3" },
+                new CAN_ChannelInfo { Value = (ushort)SenderCanJ1939Channel.USBBUS4, Name ="USB Bus 4" },
+                new CAN_ChannelInfo { Value = (ushort)SenderCanJ1939Channel.USBBUS5, Name ="USB Bus 5" },
+                new CAN_ChannelInfo { Value = (ushort)SenderCanJ1939Channel.USBBUS6, Name ="USB Bus 6" },
+                new CAN_ChannelInfo { Value = (ushort)SenderCanJ1939Channel.USBBUS7, Name ="USB Bus 7" },
+                new CAN_ChannelInfo  { Value = (ushort)SenderCanJ1939Channel.USBBUS8, Name ="USB Bus 8" }
             };
 
-            // First throws if no entry has this value. The entries for 284 and 81 must stay in the
-            // lists above, or the constructor fails.
-            CAN_SelectedBaudRate = CAN_AvailableBaudRates.First(x => x.Value == 284);
-            CAN_SelectedChannel = CAN_AvailableChannels.First(x => x.Value == 81);
+            // First throws if no entry has this value. The entries for 250 kBit/s and USB bus 1
+            // must stay in the lists above, or the constructor fails.
+            CAN_SelectedBaudRate = CAN_AvailableBaudRates.First(x => x.Value == (ushort)SenderCanJ1939Baudrate.BAUD_250K);
+            CAN_SelectedChannel = CAN_AvailableChannels.First(x => x.Value == (ushort)SenderCanJ1939Channel.USBBUS1);
 
         }
         private void RefreshComPorts()
