@@ -20,7 +20,7 @@ namespace ElsaBex
         private vm0_Main vm;
         private DispatcherTimer countdownTimer;
         private double restartCountdownValue;
-        private double restartAftertUpgradeCountdownValue;
+        private double restartAfterUpgradeCountdownValue;
         #endregion
 
 
@@ -508,9 +508,9 @@ namespace ElsaBex
             }
             if (App.AppData.DeviceManager.DeviceReset().Success)
             {
-                restartAftertUpgradeCountdownValue = 10.0; // Tempo di countdown in secondi
+                restartAfterUpgradeCountdownValue = 10.0; // Tempo di countdown in secondi
 
-                txtRestartAfterUpgradeCountdown.Text = $"Restarting the device... " + restartAftertUpgradeCountdownValue.ToString("0.0");
+                txtRestartAfterUpgradeCountdown.Text = $"Restarting the device... " + restartAfterUpgradeCountdownValue.ToString("0.0");
                 txtRestartAfterUpgradeCountdown.Visibility = Visibility.Visible;
                 // This reuses the same countdownTimer field as the manual reset, so the field
                 // always holds the most recently started countdown.
@@ -521,8 +521,8 @@ namespace ElsaBex
                     // 10.0 minus 0.1 per 100 ms tick gives about 100 ticks, roughly 10 s. Binary
                     // rounding means the value never lands exactly on zero, which is why the test
                     // is <= 0.
-                    restartAftertUpgradeCountdownValue -= 0.1; // Decrementa di 0.1 secondi ad ogni tick
-                    if (restartAftertUpgradeCountdownValue <= 0)
+                    restartAfterUpgradeCountdownValue -= 0.1; // Decrementa di 0.1 secondi ad ogni tick
+                    if (restartAfterUpgradeCountdownValue <= 0)
                     {
                         // Countdown terminato
                         vm.IsBusy = false;
@@ -534,7 +534,7 @@ namespace ElsaBex
                     else
                     {
                         txtRestartAfterUpgradeCountdown.Text =
-                            $"Restarting the device... " + restartAftertUpgradeCountdownValue.ToString("0.0"); // Mostra il countdown aggiornato
+                            $"Restarting the device... " + restartAfterUpgradeCountdownValue.ToString("0.0"); // Mostra il countdown aggiornato
                         // This yields at ContextIdle so the new countdown text can render before
                         // the next tick.
                         await Dispatcher.Yield(DispatcherPriority.ContextIdle);

@@ -39,7 +39,7 @@ namespace ElsaBex
             if (App.AppData.PerformAnimation)
             {
                 // To animate
-                var spashOpacityAnimation = new DoubleAnimation()
+                var splashOpacityAnimation = new DoubleAnimation()
                 {
                     From = 0,
                     To = 1,
@@ -47,7 +47,7 @@ namespace ElsaBex
                     EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }
                 };
 
-                LogoImage.BeginAnimation(OpacityProperty, spashOpacityAnimation);
+                LogoImage.BeginAnimation(OpacityProperty, splashOpacityAnimation);
 
 
                 // The logo's move and scale start together at this offset, after its 500 ms
@@ -310,7 +310,7 @@ namespace ElsaBex
                     {
                         // A successful firmware read confirms the device answers on the bus,
                         // beyond the port being open.
-                        if (((IUhfReaderManager)(object)App.AppData.DeviceManager).GetFirmwareVersion().Success)
+                        if (App.AppData.DeviceManager.GetFirmwareVersion().Success)
                         {
                             App.AppData.CurrentConnectionType = ConnectionType.CANJ1939;
                             LoadingOverlay.Visibility = Visibility.Collapsed;

@@ -34,11 +34,11 @@ namespace ElsaBex
         /// </summary>
         private async Task<bool> SuspendSpontaneousListener()
         {
-            bool spontaneousListenerEnabledOld = ((IUhfReaderManager)App.AppData.DeviceManager).SpontaneousListenerEnabled;
+            bool spontaneousListenerEnabledOld = App.AppData.DeviceManager.SpontaneousListenerEnabled;
             
             if (spontaneousListenerEnabledOld)
             {
-                ((IUhfReaderManager)App.AppData.DeviceManager).SpontaneousListenerEnabled = false;
+                App.AppData.DeviceManager.SpontaneousListenerEnabled = false;
                 await Task.Delay(500);
             }
 
@@ -53,7 +53,7 @@ namespace ElsaBex
         {
             if (spontaneousListenerEnabledOld)
             {
-                ((IUhfReaderManager)App.AppData.DeviceManager).SpontaneousListenerEnabled = true;
+                App.AppData.DeviceManager.SpontaneousListenerEnabled = true;
                 await Task.Delay(500);
             }
         }
@@ -129,7 +129,7 @@ namespace ElsaBex
             if (!App.AppData.DeviceManager.IsConnected)
                 App.AppData.DeviceManager.Connect();
 
-            if (((IUhfReaderManager)App.AppData.DeviceManager).WriteROMParameters<ROMParameters_Generic>(ROMSections.Generic, romParameters).Success)
+            if (App.AppData.DeviceManager.WriteROMParameters<ROMParameters_Generic>(ROMSections.Generic, romParameters).Success)
             {
                 // The section is read back so that the view shows what the device actually stored.
                 GeneralSection_Read();
@@ -166,7 +166,7 @@ namespace ElsaBex
 				App.AppData.DeviceManager.Connect();
 
 			// After a reset to defaults, the section is read back to show the default values.
-			if (((IUhfReaderManager)App.AppData.DeviceManager).ResetROMParametersToDefault(ROMSections.Generic).Success)
+			if (App.AppData.DeviceManager.ResetROMParametersToDefault(ROMSections.Generic).Success)
 			{
 				GeneralSection_Read();
 			}
@@ -186,7 +186,7 @@ namespace ElsaBex
             if (!App.AppData.DeviceManager.IsConnected)
                 App.AppData.DeviceManager.Connect();
 
-            var res = ((IUhfReaderManager)App.AppData.DeviceManager).ReadROMParameters<ROMParameters_Generic>(ROMSections.Generic);
+            var res = App.AppData.DeviceManager.ReadROMParameters<ROMParameters_Generic>(ROMSections.Generic);
 
             if (res.Success)
             {
@@ -234,18 +234,18 @@ namespace ElsaBex
             // Power is sent in hundredths as ushort, so 27.5 becomes 2750. Digits past the second
             // place are cut off, so 27.555 gives 2755. A value whose hundredths fall outside the
             // ushort range makes the decimal cast throw OverflowException.
-            romParameters.Antennas = vm.Antennas.Select( (vm, index) => new AntennaParameters
+            romParameters.Antennas = vm.Antennas.Select(antenna => new AntennaParameters
             {
-                Number = vm.Number,
-                TxPower = (ushort)(vm.TxPower * 100),
-                RxPower = (ushort)(vm.RxPower * 100),
-                IsActive = vm.IsActive,
+                Number = antenna.Number,
+                TxPower = (ushort)(antenna.TxPower * 100),
+                RxPower = (ushort)(antenna.RxPower * 100),
+                IsActive = antenna.IsActive,
             }).ToList();
 
             if (!App.AppData.DeviceManager.IsConnected)
                 App.AppData.DeviceManager.Connect();
 
-            if (((IUhfReaderManager)App.AppData.DeviceManager).WriteROMParameters<ROMParameters_Antennas>(ROMSections.Antennas, romParameters).Success)
+            if (App.AppData.DeviceManager.WriteROMParameters<ROMParameters_Antennas>(ROMSections.Antennas, romParameters).Success)
             {
                 AntennaSection_Read();
             }
@@ -279,7 +279,7 @@ namespace ElsaBex
             if (!App.AppData.DeviceManager.IsConnected)
                 App.AppData.DeviceManager.Connect();
 
-            if (((IUhfReaderManager)App.AppData.DeviceManager).ResetROMParametersToDefault(ROMSections.Antennas).Success)
+            if (App.AppData.DeviceManager.ResetROMParametersToDefault(ROMSections.Antennas).Success)
             {
                 AntennaSection_Read();
             }
@@ -296,7 +296,7 @@ namespace ElsaBex
             if (!App.AppData.DeviceManager.IsConnected)
                 App.AppData.DeviceManager.Connect();
 
-            var res = ((IUhfReaderManager)App.AppData.DeviceManager).ReadROMParameters<ROMParameters_Antennas>(ROMSections.Antennas);
+            var res = App.AppData.DeviceManager.ReadROMParameters<ROMParameters_Antennas>(ROMSections.Antennas);
 
             if (res.Success)
             {
@@ -355,7 +355,7 @@ namespace ElsaBex
             if (!App.AppData.DeviceManager.IsConnected)
                 App.AppData.DeviceManager.Connect();
 
-            if (((IUhfReaderManager)App.AppData.DeviceManager).WriteROMParameters<ROMParameters_FrequenciesChannels>(ROMSections.ChannelsFrequencies, romParameters).Success)
+            if (App.AppData.DeviceManager.WriteROMParameters<ROMParameters_FrequenciesChannels>(ROMSections.ChannelsFrequencies, romParameters).Success)
             {
                 FrequenciesSection_Read();
             }
@@ -389,7 +389,7 @@ namespace ElsaBex
             if (!App.AppData.DeviceManager.IsConnected)
                 App.AppData.DeviceManager.Connect();
 
-            if (((IUhfReaderManager)App.AppData.DeviceManager).ResetROMParametersToDefault(ROMSections.ChannelsFrequencies).Success)
+            if (App.AppData.DeviceManager.ResetROMParametersToDefault(ROMSections.ChannelsFrequencies).Success)
             {
                 FrequenciesSection_Read();
             }
@@ -406,7 +406,7 @@ namespace ElsaBex
             if (!App.AppData.DeviceManager.IsConnected)
                 App.AppData.DeviceManager.Connect();
 
-            var res = ((IUhfReaderManager)App.AppData.DeviceManager).ReadROMParameters<ROMParameters_FrequenciesChannels>(ROMSections.ChannelsFrequencies);
+            var res = App.AppData.DeviceManager.ReadROMParameters<ROMParameters_FrequenciesChannels>(ROMSections.ChannelsFrequencies);
 
             if (res.Success)
             {
@@ -471,8 +471,8 @@ namespace ElsaBex
                 App.AppData.DeviceManager.Connect();
 
             // Both sections are written even if the first write fails.
-            var res_tag = ((IUhfReaderManager)App.AppData.DeviceManager).WriteROMParameters<ROMParameters_TAGSection>(ROMSections.Tags, romParameters_tag);
-            var res_reader = ((IUhfReaderManager)App.AppData.DeviceManager).WriteROMParameters<ROMParameters_Reader>(ROMSections.Reader, romParameters_reader);
+            var res_tag = App.AppData.DeviceManager.WriteROMParameters<ROMParameters_TAGSection>(ROMSections.Tags, romParameters_tag);
+            var res_reader = App.AppData.DeviceManager.WriteROMParameters<ROMParameters_Reader>(ROMSections.Reader, romParameters_reader);
 
             // The read runs before the error check, so the view reflects the device even when one
             // write failed.
@@ -510,8 +510,8 @@ namespace ElsaBex
                 App.AppData.DeviceManager.Connect();
 
             // Both resets are attempted, each one on its own.
-            var res_tag = ((IUhfReaderManager)App.AppData.DeviceManager).ResetROMParametersToDefault(ROMSections.Tags);
-            var res_reader = ((IUhfReaderManager)App.AppData.DeviceManager).ResetROMParametersToDefault(ROMSections.Reader);
+            var res_tag = App.AppData.DeviceManager.ResetROMParametersToDefault(ROMSections.Tags);
+            var res_reader = App.AppData.DeviceManager.ResetROMParametersToDefault(ROMSections.Reader);
 
             TagAndReaderSections_Read();
 
@@ -528,7 +528,7 @@ namespace ElsaBex
             if (!App.AppData.DeviceManager.IsConnected)
                 App.AppData.DeviceManager.Connect();
 
-            var res_tag = ((IUhfReaderManager)App.AppData.DeviceManager).ReadROMParameters<ROMParameters_TAGSection>(ROMSections.Tags);
+            var res_tag = App.AppData.DeviceManager.ReadROMParameters<ROMParameters_TAGSection>(ROMSections.Tags);
 
             // A failed tag read does not skip the reader read, so two error messages can appear.
             if (res_tag.Success)
@@ -557,7 +557,7 @@ namespace ElsaBex
 
             //-----------------------------------------------------------------
 
-            var res_reader = ((IUhfReaderManager)App.AppData.DeviceManager).ReadROMParameters<ROMParameters_Reader>(ROMSections.Reader);
+            var res_reader = App.AppData.DeviceManager.ReadROMParameters<ROMParameters_Reader>(ROMSections.Reader);
 
             if (res_reader.Success)
             {

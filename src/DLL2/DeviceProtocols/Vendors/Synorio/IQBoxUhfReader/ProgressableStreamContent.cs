@@ -26,7 +26,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
             _progress = progress ?? throw new ArgumentNullException(nameof(progress));
             _bufferSize = bufferSize;
             // Content-Length is set up front from the array, so the request is not sent chunked.
-            Headers.ContentLength = new long?(content.Length);
+            Headers.ContentLength = content.Length;
         }
 
         protected override async Task SerializeToStreamAsync(Stream stream, TransportContext context)
