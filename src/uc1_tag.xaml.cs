@@ -44,8 +44,8 @@ public partial class uc1_Tag : System.Windows.Controls.UserControl
         this.vm.NewEpc = "";
         this.vm.KillPassword = "";
         this.vm.StartAddress = 0;
-        // FirstOrDefault yields null if no bank has Id 1, leaving no bank selected.
-        this.vm.SelectedMemoryBank = vm.AvailableMemoryBanks.FirstOrDefault(b => b.Id == 1);
+        // FirstOrDefault yields null if no bank is the EPC bank, leaving no bank selected.
+        this.vm.SelectedMemoryBank = vm.AvailableMemoryBanks.FirstOrDefault(b => b.Id == (int)TagMemoryBank.EPC);
         this.vm.BlockReadCount = 0;
         this.vm.ReadDataBlocks.Clear();
         this.vm.BlockWriteCount = 0;

@@ -93,14 +93,14 @@ public class vm0_Main : INotifyPropertyChanged
         // Available memory banks
         AvailableMemoryBanks = new ObservableCollection<MemoryBankInfo>
         {
-            new() { Id = 0, Name = "Reserved" },
-            new() { Id = 1, Name = "EPC" },
-            new() { Id = 2, Name = "TID" },
-            new() { Id = 3, Name = "User" }
+            new() { Id = (int)TagMemoryBank.Reserved, Name = "Reserved" },
+            new() { Id = (int)TagMemoryBank.EPC, Name = "EPC" },
+            new() { Id = (int)TagMemoryBank.TID, Name = "TID" },
+            new() { Id = (int)TagMemoryBank.User, Name = "User" }
         };
 
         // Default: Read the EPC memory bank
-        SelectedMemoryBank = AvailableMemoryBanks.FirstOrDefault(b => b.Id == 1);
+        SelectedMemoryBank = AvailableMemoryBanks.FirstOrDefault(b => b.Id == (int)TagMemoryBank.EPC);
 
         // BlockWriteCount and BlockReadCount start at 1, so each grid starts with one empty block
         // numbered 1.

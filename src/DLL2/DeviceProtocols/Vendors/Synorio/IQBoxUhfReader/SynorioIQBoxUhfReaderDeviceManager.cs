@@ -340,7 +340,7 @@ namespace ElsaBex.DLL2.DeviceProtocols.Vendors.Synorio.IQBoxUhfReader
                 throw new ArgumentNullException(nameof(data));
 
             // Only exactly 24 bytes are accepted, i.e. four antennas, despite the message text.
-            if (data.Length != 4 * BytesPerAntenna)
+            if (data.Length != MaxAntennas * BytesPerAntenna)
                 throw new ArgumentException("Invalid data length for Section 2. Must be multiple of 6 bytes.");
 
             Antennas.Clear();
